@@ -54,7 +54,8 @@ namespace ROCI.Kernel.TaskScanner.Tests
         // TaskOptions.xml after the run, or null where there is none
         private string Run(params string[] args)
         {
-            File.WriteAllText(Path.Combine(dir, "TaskOptions.xml"), "left from an earlier run");
+            string optionsFile = Path.Combine(dir, "TaskOptions.xml");
+            File.WriteAllText(optionsFile, "left from an earlier run");
             ProcessStartInfo info = new ProcessStartInfo("mono", "TaskScanner.exe " + string.Join(" ", args));
             info.WorkingDirectory = dir;
             info.UseShellExecute = false;
@@ -62,12 +63,12 @@ namespace ROCI.Kernel.TaskScanner.Tests
             process.WaitForExit();
             Assert.Equal(0, process.ExitCode);
             Assert.True(File.Exists(Path.Combine(dir, "TaskOptionsFlag")));
-            if (!File.Exists(Path.Combine(dir, "TaskOptions.xml")))
+            if (!File.Exists(optionsFile))
             {
                 return null;
             }
             XmlDocument doc = new XmlDocument();
-            doc.Load(Path.Combine(dir, "TaskOptions.xml"));
+            doc.Load(optionsFile);
             return doc.OuterXml;
         }
 
