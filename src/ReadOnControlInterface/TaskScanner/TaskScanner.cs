@@ -38,22 +38,22 @@ namespace ROCI.Kernel.TaskScanner
                 moduleElement.SetAttribute("name", module.Name); 
 
 
-                string aqtn = "Modules" + System.IO.Path.DirectorySeparatorChar;
+                string assemblyPath = "Modules" + System.IO.Path.DirectorySeparatorChar;
                 
                 if (module.Project != string.Empty)
                 {
-                    aqtn += module.Project + System.IO.Path.DirectorySeparatorChar;
+                    assemblyPath += module.Project + System.IO.Path.DirectorySeparatorChar;
                 }
 
                 string moduleName = module.AssemblyFile.Substring(0, module.AssemblyFile.Length - 4);
                 
-                aqtn += moduleName;
-                aqtn = aqtn + System.IO.Path.DirectorySeparatorChar+ module.AssemblyFile;
+                assemblyPath += moduleName;
+                assemblyPath = assemblyPath + System.IO.Path.DirectorySeparatorChar+ module.AssemblyFile;
 
                 // load the module type
-                if (System.IO.File.Exists(aqtn))
+                if (System.IO.File.Exists(assemblyPath))
                 {
-                    Assembly loadedModuleAssembly = Assembly.LoadFile(System.IO.Path.GetFullPath(aqtn));
+                    Assembly loadedModuleAssembly = Assembly.LoadFile(System.IO.Path.GetFullPath(assemblyPath));
 
                     Type[] ts = loadedModuleAssembly.GetTypes();
                     Type requestedType = null;
