@@ -43,10 +43,8 @@ namespace ROCI.Kernel.TaskScanner
                 if (System.IO.File.Exists(pathElement + an))
                 {
                     AssemblyName assemblyName = new AssemblyName();
-                    string an_aux = pathElement + an;
-                    assemblyName.CodeBase = "file:///" + an_aux;
-                    Assembly assembly = Assembly.Load(assemblyName);
-                    return assembly;
+                    assemblyName.CodeBase = "file:///" + pathElement + an;
+                    return Assembly.Load(assemblyName);
 
                 }
 
